@@ -1,0 +1,6 @@
+namespace Arma3MacWorkshopManager;
+
+public class ButtonVM2 : Button
+{
+	public bool ShowActivityIndicator { get; set; }
+}
