@@ -7,6 +7,11 @@ internal class FileDetailsResponse
 	public ResponseContainer response { get; set; } = new();
 }
 
+internal class ResponseContainer
+{
+	public List<PublishedFileDetails> publishedfiledetails { get; set; } = new();
+}
+
 internal class PublishedFileDetails
 {
 	public ulong result { get; set; }

@@ -17,6 +17,8 @@ public static class WorkshopManager
 
 	public const bool QueryWorkshop = false;
 
+	public static string SteamWebApiAddress = "https://api.steampowered.com/";
+
     #region Fields
     private static string? _steamappsPath;
 	private static string? _arma3BasePath;
@@ -256,7 +258,7 @@ public static class WorkshopManager
 			
 			HttpClient client = new HttpClient()
 			{
-				BaseAddress = new Uri("https://api.steampowered.com/")
+				BaseAddress = new Uri(SteamWebApiAddress)
 			};
 
 			List<KeyValuePair<string, string>> values = [
