@@ -103,7 +103,7 @@ public partial class MainPage : ContentPage
 				string startingFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "Steam");
 				if (OperatingSystem.IsMacCatalystVersionAtLeast(14))
 				{
-                    FolderPickerResult pickResult = await FolderPicker.Default.PickAsync(startingFolder);
+                    FolderPickerResult pickResult = await FolderPicker.Default.PickAsync(startingFolder, CancellationToken.None);
                     pickResult.EnsureSuccess();
                     steamAppsFolderPath = pickResult.Folder.Path;
                 }
@@ -261,7 +261,7 @@ public partial class MainPage : ContentPage
 		{
 			if (Settings != null)
 			{
-				Settings.EnabledParameters = new HashSet<string> { response };
+				Settings.EnabledParameters = new HashSet<string>(response.Split(' ', StringSplitOptions.RemoveEmptyEntries));
             }
 		}
 	}

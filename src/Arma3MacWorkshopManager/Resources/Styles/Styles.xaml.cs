@@ -1,6 +1,5 @@
 namespace Arma3MacWorkshopManager.Resources.Styles
 {
-    [XamlFilePath("Resources/Styles/Styles.xaml")]
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Styles : ResourceDictionary
     {

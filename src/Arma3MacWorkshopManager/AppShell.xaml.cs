@@ -1,0 +1,9 @@
+namespace Arma3MacWorkshopManager;
+
+public partial class AppShell : Shell
+{
+	public AppShell()
+	{
+		InitializeComponent();
+	}
+}

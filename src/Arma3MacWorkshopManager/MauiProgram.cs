@@ -1,0 +1,14 @@
+namespace Arma3MacWorkshopManager;
+
+public static class MauiProgram
+{
+	public static MauiApp CreateMauiApp()
+	{
+		var builder = MauiApp.CreateBuilder();
+		builder
+			.UseMauiApp<App>()
+			.UseMauiCommunityToolkit();
+
+		return builder.Build();
+	}
+}

@@ -1,0 +1,5 @@
+namespace Arma3MacWorkshopManager.Models;
+
+public class CustomCollectionView : CollectionView
+{
+}

@@ -1,0 +1,11 @@
+using UIKit;
+
+namespace Arma3MacWorkshopManager;
+
+public class Program
+{
+	static void Main(string[] args)
+	{
+		UIApplication.Main(args, null, typeof(AppDelegate));
+	}
+}
