@@ -162,7 +162,7 @@ public static class WorkshopManager
 		{
 			if (enabledMods is not null && enabledMods.Any())
 			{
-				string modParam = "\"-mod=";
+				string modParam = "-mod=";
 
 				var count = enabledMods.Count();
 				for (int i = 0; i < count; i++)
@@ -178,7 +178,6 @@ public static class WorkshopManager
 						modParam += $"{WorkshopRelativePath}/{modId}";
 					}
 				}
-				modParam += "\"";
 
 				return modParam;
 			}

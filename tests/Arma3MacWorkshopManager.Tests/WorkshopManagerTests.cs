@@ -134,8 +134,8 @@ public class WorkshopManagerTests : IDisposable
 		Assert.Equal(Path.Combine(content, "200"), link.LinkTarget);
 		Assert.True(Directory.Exists(Path.Combine(content, "100")));
 
-		Assert.Equal([.. DefaultParameters, "\"-mod=workshop/200;workshop/100\""], WorkshopManager.BuildStartupParameterList(DefaultParameters, ["200", "100"]));
-		Assert.Equal("-nosplash -skipIntro \"-mod=workshop/200;workshop/100\"", WorkshopManager.BuildStartupString(DefaultParameters, ["200", "100"]));
+		Assert.Equal([.. DefaultParameters, "-mod=workshop/200;workshop/100"], WorkshopManager.BuildStartupParameterList(DefaultParameters, ["200", "100"]));
+		Assert.Equal("-nosplash -skipIntro -mod=workshop/200;workshop/100", WorkshopManager.BuildStartupString(DefaultParameters, ["200", "100"]));
 		Assert.Equal("-nosplash -skipIntro", WorkshopManager.BuildStartupString(DefaultParameters, []));
 	}
 

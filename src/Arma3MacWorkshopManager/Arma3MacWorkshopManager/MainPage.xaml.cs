@@ -28,35 +28,43 @@ public partial class MainPage : ContentPage
 
 	async Task Startup()
 	{
-		var read = await Permissions.RequestAsync<Permissions.StorageRead>();
-		var write = await Permissions.RequestAsync<Permissions.StorageWrite>();
-		var launch = await Permissions.RequestAsync<Permissions.LaunchApp>();
+		try
+		{
+			var read = await Permissions.RequestAsync<Permissions.StorageRead>();
+			var write = await Permissions.RequestAsync<Permissions.StorageWrite>();
+			var launch = await Permissions.RequestAsync<Permissions.LaunchApp>();
 
-		if (read != PermissionStatus.Granted ||
-			write != PermissionStatus.Granted ||
-			launch != PermissionStatus.Granted)
-		{
-			await DisplayAlert("Error", "Read/Write permissions are required to read your workshop mods, setup mod folders, and launch Arma 3", "OK");
-		}
-		SetupButtons();
-        MacWorkshopManagerSettings settings = await WorkshopManager.LoadSettings();
+			if (read != PermissionStatus.Granted ||
+				write != PermissionStatus.Granted ||
+				launch != PermissionStatus.Granted)
+			{
+				await DisplayAlert("Error", "Read/Write permissions are required to read your workshop mods, setup mod folders, and launch Arma 3", "OK");
+			}
+			SetupButtons();
+            MacWorkshopManagerSettings settings = await WorkshopManager.LoadSettings();
 
-		if (!string.IsNullOrWhiteSpace(settings.SteamappsPath))
-		{
-            WorkshopManager.SetSteamappsPath(settings.SteamappsPath);
-		}
-		else
-		{
-			string? folderResult = await SetupSteamappsPath();
-            if (folderResult != null)
-            {
-                settings.SteamappsPath = folderResult;
+			if (!string.IsNullOrWhiteSpace(settings.SteamappsPath))
+			{
                 WorkshopManager.SetSteamappsPath(settings.SteamappsPath);
-                settings = await WorkshopManager.SaveSettings(settings);
-            }
-		}
+			}
+			else
+			{
+				string? folderResult = await SetupSteamappsPath();
+                if (folderResult != null)
+                {
+                    settings.SteamappsPath = folderResult;
+                    WorkshopManager.SetSteamappsPath(settings.SteamappsPath);
+                    settings = await WorkshopManager.SaveSettings(settings);
+                }
+			}
 
-		await LoadFromCache();
+			await LoadFromCache();
+		}
+		catch (Exception ex)
+		{
+			SetRefreshing(false);
+			await MainThread.InvokeOnMainThreadAsync(() => DisplayAlert("Error", ex.Message, "OK"));
+		}
     }
 
 	void RefreshListView(IEnumerable<PublishedFileDetails>? items)
@@ -181,9 +189,9 @@ public partial class MainPage : ContentPage
             Settings.EnabledMods = Items.Where(x => x.Selected).Select(x => x.Id).ToHashSet();
             Settings = await WorkshopManager.SaveSettings(Settings);
 		}
-		catch 
-		{ 
-			throw; 
+		catch (Exception ex)
+		{
+			await DisplayAlert("Error", ex.Message, "OK");
 		}
 
         SetSaving(false);
@@ -193,7 +201,6 @@ public partial class MainPage : ContentPage
 	{
 		var enabledMods = Items.Where(x => x.Selected).Select(x => x.Id);
 		string extraParams = WorkshopManager.BuildStartupString(Settings.EnabledParameters, enabledMods);
-		WorkshopManager.SetupModFolders(enabledMods);
 		string text = string.IsNullOrWhiteSpace(extraParams) ? 
 			"Launching without extra startup parameters" :
 			"Launching with these parameters:" + Environment.NewLine + Environment.NewLine + extraParams;
@@ -203,6 +210,7 @@ public partial class MainPage : ContentPage
 		{
 			try
 			{
+				WorkshopManager.SetupModFolders(enabledMods);
 				string arma3Path = WorkshopManager.GetArma3BinaryPath();
 				var args = WorkshopManager.BuildStartupParameterList(Settings.EnabledParameters, enabledMods);
 				System.Diagnostics.Process.Start(arma3Path, args);
