@@ -132,8 +132,7 @@ public partial class MainPage : ContentPage
 			SetRefreshing(true);
 
 			var results = await WorkshopManager.GetDetailsFromLocalCache();
-            var settings = await WorkshopManager.LoadSettings();
-			Settings = settings;
+			Settings = await WorkshopManager.LoadSettings();
 
 			RefreshListView(results);
 		}

@@ -264,11 +264,10 @@ public static class WorkshopManager
 				new KeyValuePair<string, string>("itemcount", modIds.Count.ToString())
 			];
 
-			var f = values;
 			for (var i = 0; i < modIds.Count; i++)
 			{
 				var modId = modIds[i];
-				f.Add(new KeyValuePair<string, string>($"publishedfileids[{i}]", modId.ToString()));
+				values.Add(new KeyValuePair<string, string>($"publishedfileids[{i}]", modId));
 			}
 			FormUrlEncodedContent content = new(values);
 
