@@ -83,10 +83,10 @@ public static class WorkshopManager
 					{
 						if (!string.IsNullOrEmpty(modId))
 						{
-							var path1 = Path.Combine(originalFilepath, modId);
-							if (Directory.Exists(path1))
+							var modPath = Path.Combine(originalFilepath, modId);
+							if (Directory.Exists(modPath))
 							{
-								Directory.CreateSymbolicLink(Path.Combine(workshopPath, modId), path1);
+								Directory.CreateSymbolicLink(Path.Combine(workshopPath, modId), modPath);
 							}
 						}
 					}
@@ -206,10 +206,10 @@ public static class WorkshopManager
 	{
 		HashSet<string> argsList = [.. paramList];
 
-		var hasMods = BuildModString(enabledMods);
-		if (!string.IsNullOrEmpty(hasMods))
+		var modString = BuildModString(enabledMods);
+		if (!string.IsNullOrEmpty(modString))
 		{
-			argsList.Add(hasMods);
+			argsList.Add(modString);
 		}
 
 		return argsList;

@@ -7,7 +7,7 @@ using SteamWebApi;
 namespace Arma3MacWorkshopManager.Tests;
 
 /// <summary>
-/// Each job as MainPage runs it through WorkshopManager, on a throwaway steamapps folder.
+/// Each MainPage action as it runs through WorkshopManager, on a throwaway steamapps folder.
 /// </summary>
 public class WorkshopManagerTests : IDisposable
 {
